@@ -70,7 +70,7 @@ namespace CyveRel
         }
 
 		[SuppressMessage("Microsoft.Performance", "CA1822:MarkMembersAsStatic")]
-		public void ShutdownSubProcesses()
+		public virtual void ShutdownSubProcesses()
         {
         }
     }

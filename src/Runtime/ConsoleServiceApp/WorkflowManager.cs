@@ -424,7 +424,7 @@ namespace CyveRel
             appContext.WriteLogMsg("Depart", AppConst.LogSeverity.Verbose, "Run", "");
         }
 
-        public void ShutdownSubProcesses()
+        public override void ShutdownSubProcesses()
         {
             if (_workflowInterface != null)
             {

@@ -1,0 +1,11 @@
+using System;
+
+namespace ArasES_TaskManager
+{
+    public class AppException : Exception
+    {
+        public AppException(string sMessage) : base(sMessage)
+        {
+        }
+    }
+}
