@@ -15,6 +15,7 @@ namespace ArasES_Helpers
     public class SolrHelper
     {
         private const string _sDateFormat = "yyyy-MM-dd'T'HH:mm:ss'Z'";
+        private const string _sQueueCoreSuffix = "_QUEUE";
 
         private RuntimeContext.MethodDelegate _logMessage;
         private string _sCoreUrl;
@@ -48,9 +49,11 @@ namespace ArasES_Helpers
             }
         }
 
+        // The file processors list themselves in the queue core, beside this core.
         public XmlElement GetFileProcessors()
         {
-            return Select(UsersStorage.Instance.QueueTypeFieldName + ":FileProcessor", "*", 1000, 0);
+            SolrHelper queueHelper = _sCoreUrl.EndsWith(_sQueueCoreSuffix, StringComparison.Ordinal) ? this : new SolrHelper(_logMessage, _sCoreUrl + _sQueueCoreSuffix);
+            return queueHelper.Select(UsersStorage.Instance.QueueTypeFieldName + ":FileProcessor", "*", 1000, 0);
         }
 
         public XmlElement GetUsers(string sQueueTypeFieldName, string sCodeFieldName, int iRows, int iStart)
