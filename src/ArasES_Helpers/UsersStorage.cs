@@ -76,7 +76,7 @@ namespace ArasES_Helpers
         {
             lock (_oLocker)
             {
-                _iTopCode = _dictUsers.Values.DefaultIfEmpty(0).Max();
+                _iTopCode = _dictUsers.Values.Concat(_dictTempUsers.Values).DefaultIfEmpty(0).Max();
                 return _iTopCode;
             }
         }
