@@ -2,6 +2,7 @@ using ArasES_Models;
 using CyveRel;
 using System;
 using System.Collections.Generic;
+using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Linq;
 using System.Net.Http;
@@ -39,7 +40,7 @@ namespace ArasES_Helpers
             return getProperty(applyAML("<Item type=\"Variable\" action=\"get\" select=\"value\"><name>" + SecurityElement.Escape(sName) + "</name></Item>").FirstOrDefault(), "value");
         }
 
-        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Performance", "CA1822:MarkMembersAsStatic")]
+        [SuppressMessage("Microsoft.Performance", "CA1822:MarkMembersAsStatic")]
         public string CalcMD5(string sValue)
         {
             return Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(sValue))).ToLowerInvariant();
