@@ -42,8 +42,7 @@ namespace StubHosts
                                                                    string.Equals(property(user, "password"), request.Headers["AUTHPASSWORD"]));
                 if (!bIsLoggedIn)
                 {
-                    return envelope("<SOAP-ENV:Fault><faultcode>SOAP-ENV:Server.Authentication</faultcode><faultstring>Authentication failed for " +
-                                    SecurityElement.Escape(request.Headers["AUTHUSER"]) + "</faultstring></SOAP-ENV:Fault>");
+                    return fault("SOAP-ENV:Server.Authentication", "Authentication failed for " + request.Headers["AUTHUSER"]);
                 }
 
                 if (!string.Equals(request.Headers["SOAPACTION"], "LogOff"))
@@ -55,7 +54,7 @@ namespace StubHosts
                         string sFault = apply(requestItem, sbResult);
                         if (sFault != null)
                         {
-                            return envelope("<SOAP-ENV:Fault><faultcode>SOAP-ENV:Server</faultcode><faultstring>" + SecurityElement.Escape(sFault) + "</faultstring></SOAP-ENV:Fault>");
+                            return fault("SOAP-ENV:Server", sFault);
                         }
                     }
                 }
@@ -74,12 +73,13 @@ namespace StubHosts
             switch (requestItem.GetAttribute("action"))
             {
                 case "get":
-                    int iPage = requestItem.HasAttribute("page") ? int.Parse(requestItem.GetAttribute("page")) : 1;
-                    int iPageSize = requestItem.HasAttribute("pagesize") ? int.Parse(requestItem.GetAttribute("pagesize")) : int.MaxValue;
+                    bool bIsPaged = requestItem.HasAttribute("pagesize");
+                    int iPageSize = bIsPaged ? int.Parse(requestItem.GetAttribute("pagesize")) : int.MaxValue;
+                    int iSkip = bIsPaged && requestItem.HasAttribute("page") ? (int.Parse(requestItem.GetAttribute("page")) - 1) * iPageSize : 0;
                     foreach (XmlElement item in selectItems(sType)
                         .Where(item => sId.Length == 0 || sId == item.GetAttribute("id"))
                         .Where(item => arrProperties.All(p => property(item, p.Name) == p.InnerText))
-                        .Skip((int)Math.Min((long)(iPage - 1) * iPageSize, int.MaxValue)).Take(iPageSize))
+                        .Skip(iSkip).Take(iPageSize))
                     {
                         sbResult.Append(item.OuterXml);
                     }
@@ -123,6 +123,11 @@ namespace StubHosts
         private static string property(XmlElement item, string sName)
         {
             return item.SelectSingleNode(sName)?.InnerText ?? string.Empty;
+        }
+
+        private static string fault(string sCode, string sText)
+        {
+            return envelope("<SOAP-ENV:Fault><faultcode>" + sCode + "</faultcode><faultstring>" + SecurityElement.Escape(sText) + "</faultstring></SOAP-ENV:Fault>");
         }
 
         private static string envelope(string sBody)
