@@ -113,6 +113,15 @@ namespace ArasES_Helpers
             return lstDocuments;
         }
 
+        // Solr refused these documents: they wait in the storage for the next push.
+        public void ReturnUsersDocuments(IEnumerable<Document> documents)
+        {
+            foreach (Document document in documents)
+            {
+                _queueUsersDocuments.Enqueue(document);
+            }
+        }
+
         // Solr took these documents: their temporary users become held users.
         public void PushTempUsers(IEnumerable<Document> documents)
         {

@@ -26,33 +26,40 @@ namespace CyveRel
                 {
                     while (bIsRunning)
                     {
-                        long updateTimeLimit = getMinLastUpdatedTime(2);
-                        List<FileProcessor> tempFileProcessors = new List<FileProcessor>();
-                        List<FileProcessor> solrFileProcessors = ArasHelper.GetFileProcessorsFromItem(wfContext.solrHelper.GetFileProcessors());
-                        wfContext.WriteLogMsg(string.Format("Found {0} FileProcessor(s) in Solr.", solrFileProcessors.Count), AppConst.LogSeverity.INFORM, "Run");
-                        for (int i = 0; i < solrFileProcessors.Count; i++)
+                        try
                         {
-                            int currentFPPower = wfContext.fileProcessorHelper.GetFileProcessorStatus(solrFileProcessors[i].Url);
-                            if (currentFPPower >=0)
+                            long updateTimeLimit = getMinLastUpdatedTime(2);
+                            List<FileProcessor> tempFileProcessors = new List<FileProcessor>();
+                            List<FileProcessor> solrFileProcessors = ArasHelper.GetFileProcessorsFromItem(wfContext.solrHelper.GetFileProcessors());
+                            wfContext.WriteLogMsg(string.Format("Found {0} FileProcessor(s) in Solr.", solrFileProcessors.Count), AppConst.LogSeverity.INFORM, "Run");
+                            for (int i = 0; i < solrFileProcessors.Count; i++)
                             {
-                                solrFileProcessors[i].CurrentFPInstancePower = currentFPPower;
-                                solrFileProcessors[i].CurrentAgentInstancePower = solrFileProcessors[i].MaxInstancePower - currentFPPower;
-                                if (solrFileProcessors[i].LastUpdated > updateTimeLimit)
+                                int currentFPPower = wfContext.fileProcessorHelper.GetFileProcessorStatus(solrFileProcessors[i].Url);
+                                if (currentFPPower >=0)
                                 {
-                                    tempFileProcessors.Add(solrFileProcessors[i]);
-                                }
+                                    solrFileProcessors[i].CurrentFPInstancePower = currentFPPower;
+                                    solrFileProcessors[i].CurrentAgentInstancePower = solrFileProcessors[i].MaxInstancePower - currentFPPower;
+                                    if (solrFileProcessors[i].LastUpdated > updateTimeLimit)
+                                    {
+                                        tempFileProcessors.Add(solrFileProcessors[i]);
+                                    }
+                                    else
+                                    {
+                                        wfContext.WriteLogMsg(string.Format("FileProcessor {0} have been updated more than 2 mins ago.", solrFileProcessors[i].Url), AppConst.LogSeverity.WARNING, "Run");
+                                    }
+                                        }
                                 else
                                 {
-                                    wfContext.WriteLogMsg(string.Format("FileProcessor {0} have been updated more than 2 mins ago.", solrFileProcessors[i].Url), AppConst.LogSeverity.WARNING, "Run");
+                                    wfContext.WriteLogMsg(string.Format("FileProcessor {0} isn't responding.", solrFileProcessors[i].Url), AppConst.LogSeverity.WARNING, "Run");
                                 }
-                                    }
-                            else
-                            {
-                                wfContext.WriteLogMsg(string.Format("FileProcessor {0} isn't responding.", solrFileProcessors[i].Url), AppConst.LogSeverity.WARNING, "Run");
                             }
+                            FileProcessorsStorage.Instance.Reload(tempFileProcessors);
+                            wfContext.WriteLogMsg(string.Format("FileProcessors list has been reloaded."), AppConst.LogSeverity.INFORM, "Run");
                         }
-                        FileProcessorsStorage.Instance.Reload(tempFileProcessors);
-                        wfContext.WriteLogMsg(string.Format("FileProcessors list has been reloaded."), AppConst.LogSeverity.INFORM, "Run");
+                        catch (Exception ex)
+                        {
+                            wfContext.WriteLogMsg(ex.Message, AppConst.LogSeverity.ERROR, "Run");
+                        }
                         if (iPeriod > 0)
                         {
                             AppSleep.ForSeconds(iPeriod);

@@ -123,7 +123,7 @@ namespace CyveRel
 
             if (rNode != null)
             {
-                retVal = rNode.InnerXml;
+                retVal = rNode.InnerText;
             }
 
             return retVal;

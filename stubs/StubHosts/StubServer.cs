@@ -8,7 +8,7 @@ using System.Threading;
 namespace StubHosts
 {
     // The HTTP part of the stand-ins: listens on localhost only and hands each request to Answer, whose XML it sends
-    // back; what Answer throws is answered with status 400.
+    // back, one connection a request; what Answer throws is answered with status 400.
     public abstract class StubServer : IDisposable
     {
         private HttpListener _listener;
@@ -63,8 +63,16 @@ namespace StubHosts
 
             byte[] arrAnswer = Encoding.UTF8.GetBytes(sAnswer);
             context.Response.ContentType = "text/xml; charset=utf-8";
-            context.Response.OutputStream.Write(arrAnswer, 0, arrAnswer.Length);
-            context.Response.Close();
+            context.Response.KeepAlive = false;
+            try
+            {
+                context.Response.OutputStream.Write(arrAnswer, 0, arrAnswer.Length);
+                context.Response.Close();
+            }
+            catch (HttpListenerException)
+            {
+                // The client went away: nothing is left to answer.
+            }
         }
     }
 }

@@ -34,6 +34,24 @@ namespace CyveRel.Tests
         }
     }
 
+    // A crawler of the tests: the stand-in crawler, with an iteration that lasts until it is stopped.
+    public class WaitingCrawler : StubCrawler.Crawler, WorkflowInterface
+    {
+        public WaitingCrawler(WorkflowContext runningContext) : base(runningContext)
+        {
+        }
+
+        public new bool Run()
+        {
+            while (bIsRunning)
+            {
+                Thread.Sleep(100);
+            }
+
+            return false;
+        }
+    }
+
     // One test a job: each task made, initialised and run as the service does it, against the stand-ins.
     public class JobsTests : IClassFixture<HostsFixture>
     {
@@ -175,6 +193,27 @@ namespace CyveRel.Tests
             Assert.Equal(StubHosts.Program.FileProcessorId, fileProcessor.Id);
             Assert.Equal(4, fileProcessor.CurrentFPInstancePower);
             Assert.Equal(0, fileProcessor.CurrentAgentInstancePower);
+
+            queueCore.UpdateSet("FP-WITHOUT-URL", new Dictionary<string, string> { { "queue_type", "FileProcessor" }, { "max_instance_power", "2" }, { "last_updated", lNow.ToString() } });
+            Assert.True(queueCore.SendSolrUpdate());
+            FileProcessorsManager task = new FileProcessorsManager("ArasES FileProcessors Manager");
+            task.Init(newContext());
+            RulesTests.PushedLogs();
+            Thread thread = new Thread(task.Run);
+            thread.Start();
+            try
+            {
+                string sLogs = string.Empty;
+                waitFor(() => (sLogs += RulesTests.PushedLogs()).Contains("ERROR CyveRel.FileProcessorsManager.Run"), 10);
+                Assert.False(thread.Join(1000));
+            }
+            finally
+            {
+                thread.Interrupt();
+                thread.Join();
+                queueCore.RemoveQueueRecords(new[] { new IndexedQueueRecord("FP-WITHOUT-URL") });
+                queueCore.SendSolrDelete();
+            }
         }
 
         [Fact]
@@ -203,6 +242,47 @@ namespace CyveRel.Tests
                                                       .Select(sId => solrField(sId, "user_code")).OrderBy(sCode => sCode));
             Assert.Equal("NotStarted", solrField("QUEUE-STUCK", "status"));
             Assert.Equal(new[] { "QUEUE-PART-1", "QUEUE-PART-2" }, IndexLog.Instance.FlushIndexedQueueRecords().Select(r => r.Id).OrderBy(sId => sId));
+        }
+
+        [Fact]
+        public void WorkflowManager_KeepsTheUserCodesThatSolrRefused_AndStopsEachRunningCrawler()
+        {
+            string[] arrCrawlerIds = { PartsCrawlerId, DocumentsCrawlerId };
+            Dictionary<XmlNode, string> dictOldValues = new Dictionary<XmlNode, string>();
+            Action<string, string, string> setArasProperty = (sId, sName, sValue) =>
+            {
+                XmlNode property = arasProperty(sId, sName);
+                dictOldValues[property] = property.InnerText;
+                property.InnerText = sValue;
+            };
+            UsersStorage.Instance.ClearUserCodes();
+            try
+            {
+                setArasProperty(SolrUrlVariableId, "value", SilentUrl + "/solr/nowhere");
+                RuntimeContext context = newContext();
+                foreach (string sId in arrCrawlerIds)
+                {
+                    setArasProperty(sId, "assembly_name", "CyveRel.Tests");
+                    setArasProperty(sId, "runtime_name", "WaitingCrawler");
+                    setArasProperty(sId, "current_action", "Run");
+                    context.crawlersStates.Remove(sId);
+                }
+                Scenario.Instance.LoadScenario(context.arasHelper);
+                WorkflowManager task = initTask<WorkflowManager>(context);
+                new Thread(task.Run) { IsBackground = true }.Start();
+                waitFor(() => arrCrawlerIds.All(sId => arasProperty(sId, "is_running")?.InnerText == "1"), 60);
+
+                task.Shutdown();
+                waitFor(() => arrCrawlerIds.All(sId => arasProperty(sId, "is_running").InnerText == "0"), 10);
+                Assert.Equal(4, UsersStorage.Instance.FlushUsersDocuments().Count);
+            }
+            finally
+            {
+                foreach (KeyValuePair<XmlNode, string> oldValue in dictOldValues)
+                {
+                    oldValue.Key.InnerText = oldValue.Value;
+                }
+            }
         }
 
         [Fact]

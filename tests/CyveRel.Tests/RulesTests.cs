@@ -64,6 +64,19 @@ namespace CyveRel.Tests
             Assert.Contains("ERROR an-error", sLogs);
             Assert.Contains("WARN a-default-warning", sLogs);
             Assert.DoesNotContain("logging-off", sLogs);
+
+            string sConfigPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "service.config");
+            string sConfig = File.ReadAllText(sConfigPath);
+            File.WriteAllText(sConfigPath, sConfig.Replace(">innovator<", ">inno&amp;vator&lt;<"));
+            try
+            {
+                context.Init();
+                Assert.Equal("inno&vator<", context.GetConfigNodeValue("Aras_Innovator_Password"));
+            }
+            finally
+            {
+                File.WriteAllText(sConfigPath, sConfig);
+            }
         }
 
         [Fact]

@@ -20,7 +20,7 @@ namespace CyveRel
         private const int WorkflowManagerPeriod = 30;
 
         private RuntimeAssemblies _runtimeAssemblies = null;
-        private WorkflowInterface _workflowInterface = null;
+        private List<WorkflowInterface> _lstWorkflowInterfaces = new List<WorkflowInterface>();
 
         public WorkflowManager(string sTaskName) : base(sTaskName)
         {
@@ -146,6 +146,7 @@ namespace CyveRel
                 bool bIsIterationFinished = false;
                 bool bRunWasAborted = false;
                 DateTime? startTime = null;
+                WorkflowInterface workflowInterface = null;
 
                 try
                 {
@@ -174,14 +175,18 @@ namespace CyveRel
                             runningContext.AddWorkflowData(scenarioElement.sParameters);
                         }
 
-                        _workflowInterface = (WorkflowInterface)Activator.CreateInstance(type, runningContext);
+                        workflowInterface = (WorkflowInterface)Activator.CreateInstance(type, runningContext);
+                        lock (_lstWorkflowInterfaces)
+                        {
+                            _lstWorkflowInterfaces.Add(workflowInterface);
+                        }
                         appContext.WriteLogMsg(string.Format(_sIterationStartedPattern,
                                                              scenarioElement.Id,
                                                              scenarioElement.sRuntimeName),
                                                              AppConst.LogSeverity.Debug,
                                                              "startCrawler",
                                                              "");
-                        bIsIterationFinished = _workflowInterface.Run();
+                        bIsIterationFinished = workflowInterface.Run();
                         bRunWasAborted = !bIsIterationFinished;
                         runningContext.Finit();
 
@@ -203,6 +208,10 @@ namespace CyveRel
                 }
                 finally
                 {
+                    lock (_lstWorkflowInterfaces)
+                    {
+                        _lstWorkflowInterfaces.Remove(workflowInterface);
+                    }
                     if (!string.Equals(runtimeContext.crawlersStates.Get(scenarioElement.Id), "New"))
                     {
                         runtimeContext.crawlersStates.Set(scenarioElement.Id, "Wait", null);
@@ -329,6 +338,13 @@ namespace CyveRel
 
                         lstUserDocuments.Clear();
                     }
+                    else
+                    {
+                        UsersStorage.Instance.ReturnUsersDocuments(lstUserDocuments);
+                        runtimeContext.WriteLogMsg(string.Format("Returned to the storage {0} users as Solr update was unsuccessful.", iUsersCount),
+                            AppConst.LogSeverity.Warning, "pushUsersDocumentsToSolr", "");
+                        break;
+                    }
                 }
             } while (iUsersCount > 0);
         }
@@ -359,6 +375,10 @@ namespace CyveRel
                             "from InProgress " +
                             "to NotStarted state.",
                             AppConst.LogSeverity.Information, "moveQueueItemsToNotStartedState", "");
+                    }
+                    else
+                    {
+                        break;
                     }
                 }
             } while (inProgressQueueRecords.Count > 0);
@@ -391,6 +411,7 @@ namespace CyveRel
 
             while (bIsRunning)
             {
+                pushUsersDocumentsToSolr();
                 List<ScenarioElement> lstScenarioElements = Scenario.Instance.scenarioElements;
                 List<ScenarioElement> lstScenarioElementsToRemove = Scenario.Instance.scenarioElementsToRemove;
 
@@ -426,10 +447,13 @@ namespace CyveRel
 
         public override void ShutdownSubProcesses()
         {
-            if (_workflowInterface != null)
+            lock (_lstWorkflowInterfaces)
             {
-                _workflowInterface.bIsRunning = false;
-                ((WorkflowContext)_workflowInterface).solrHelper.CloseConnection();
+                foreach (WorkflowInterface workflowInterface in _lstWorkflowInterfaces)
+                {
+                    workflowInterface.bIsRunning = false;
+                    ((WorkflowContext)workflowInterface).solrHelper.CloseConnection();
+                }
             }
         }
     }
