@@ -117,11 +117,11 @@ namespace CyveRel
         public void RemoveIndexedQueueRecord(Document document)
         {
             IndexedQueueRecord indexedQueueRecord = new IndexedQueueRecord(document.sQueueId);
-            bool reindexExist = _indexedQueueRecordsToReindex.Count > 0
+            bool notToReindex = _indexedQueueRecordsToReindex.Count > 0
                 ? !_indexedQueueRecordsToReindex.Where(r => string.Equals(r.Id, indexedQueueRecord.Id)).Any()
                 : true;
 
-            if (!String.IsNullOrEmpty(document.sQueueId) && reindexExist)
+            if (!String.IsNullOrEmpty(document.sQueueId) && notToReindex)
             {
                 _indexedQueueRecordsToRemove.Push(indexedQueueRecord);
             }

@@ -128,38 +128,38 @@ namespace CyveRel
         [SuppressMessage("Microsoft.Design", "CA1024:UsePropertiesWhereAppropriate")]
         public List<string> GetItemTypesList()
         {
-            List<string> lstItermTypes = new List<string>();
+            List<string> lstItemTypeNames = new List<string>();
             foreach (ItemTypeConfiguration configuration in lstConfiguration)
             {
-                lstItermTypes.Add(configuration.IndexedTypeName);
+                lstItemTypeNames.Add(configuration.IndexedTypeName);
             }
-            return lstItermTypes.Distinct().ToList();
+            return lstItemTypeNames.Distinct().ToList();
         }
 
         private List<string> GetRootItemTypesList()
         {
-            List<string> lstItermTypes = new List<string>();
+            List<string> lstItemTypeNames = new List<string>();
             foreach (ItemTypeConfiguration configuration in lstConfiguration)
             {
                 if (configuration.IsRoot)
                 {
-                    lstItermTypes.Add(configuration.IndexedTypeName);
+                    lstItemTypeNames.Add(configuration.IndexedTypeName);
                 }
             }
-            return lstItermTypes.Distinct().ToList();
+            return lstItemTypeNames.Distinct().ToList();
         }
 
         private List<string> GetNonRootItemTypesList()
         {
-            List<string> lstItermTypes = new List<string>();
+            List<string> lstItemTypeNames = new List<string>();
             foreach (ItemTypeConfiguration configuration in lstConfiguration)
             {
                 if (!configuration.IsRoot)
                 {
-                    lstItermTypes.Add(configuration.IndexedTypeName);
+                    lstItemTypeNames.Add(configuration.IndexedTypeName);
                 }
             }
-            return lstItermTypes.Distinct().ToList();
+            return lstItemTypeNames.Distinct().ToList();
         }
 
         public bool IsRootItemType(string sItemType)

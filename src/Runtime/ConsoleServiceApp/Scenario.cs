@@ -55,11 +55,11 @@ namespace CyveRel
         {
             _scenarioElementsToRemove.Clear();
 
-            List<ScenarioElement> lstscenarioElementsToRemove = new List<ScenarioElement>(_scenarioElements);
+            List<ScenarioElement> lstScenarioElementsToRemove = new List<ScenarioElement>(_scenarioElements);
 
             _scenarioElements = new List<ScenarioElement>(arasHelper.GetAgentScenarios(AgentId));
-            lstscenarioElementsToRemove.RemoveAll(x => scenarioElements.Find(y => string.Equals(y.Id, x.Id)) != null);
-            _scenarioElementsToRemove.AddRange(lstscenarioElementsToRemove);
+            lstScenarioElementsToRemove.RemoveAll(x => scenarioElements.Find(y => string.Equals(y.Id, x.Id)) != null);
+            _scenarioElementsToRemove.AddRange(lstScenarioElementsToRemove);
         }
     }
 }

@@ -158,11 +158,11 @@ namespace CyveRel
                                 .ImmediatelyUpdateCrawlerState(scenarioElement.Id, "Run",
                                     " ", startTime, null, bIsIterationFinished, true, bRunWasAborted);
 
-                    Assembly assemplyToUse = _runtimeAssemblies.GetAssembly(scenarioElement.sAssemblyName);
+                    Assembly assemblyToUse = _runtimeAssemblies.GetAssembly(scenarioElement.sAssemblyName);
 
-                    if (assemplyToUse != null)
+                    if (assemblyToUse != null)
                     {
-                        Type type = assemplyToUse.GetType(string.Format(_sTypePattern, scenarioElement.sAssemblyName, scenarioElement.sRuntimeName));
+                        Type type = assemblyToUse.GetType(string.Format(_sTypePattern, scenarioElement.sAssemblyName, scenarioElement.sRuntimeName));
                         WorkflowContext runningContext = new WorkflowContext();
 
                         runningContext.Init();
@@ -235,10 +235,10 @@ namespace CyveRel
             do
             {
                 runtimeContext.WriteLogMsg("Started getting users from Solr.", AppConst.LogSeverity.Information, "calculateUserCodes", "");
-                Dictionary<string, int> lstSolrUsers = ArasHelper.GetUsersFromItem(runtimeContext.solrQueueHelper.GetUsers(UsersStorage.Instance.QueueTypeFieldName,
+                Dictionary<string, int> dictSolrUsers = ArasHelper.GetUsersFromItem(runtimeContext.solrQueueHelper.GetUsers(UsersStorage.Instance.QueueTypeFieldName,
                     UsersStorage.Instance.CodeFieldName, 2000, iUsersRetrieved), UsersStorage.Instance.CodeFieldName);
 
-                iUsersCount = lstSolrUsers.Count;
+                iUsersCount = dictSolrUsers.Count;
                 iSolrUsersCount += iUsersCount;
 
                 runtimeContext.WriteLogMsg(string.Format("Received {0} users from Solr.",
@@ -246,7 +246,7 @@ namespace CyveRel
 
                 iUsersRetrieved += 2000;
 
-                foreach (KeyValuePair<string, int> kvpUser in lstSolrUsers)
+                foreach (KeyValuePair<string, int> kvpUser in dictSolrUsers)
                 {
                     bool bIsAdded = true;
 
@@ -263,7 +263,7 @@ namespace CyveRel
                 }
             } while (iUsersCount > 0);
 
-            //If nos users has been received from Sorl, clear storage from previously created codes
+            //If no users have been received from Solr, clear storage from previously created codes
             if (iSolrUsersCount == 0)
             {
                 UsersStorage.Instance.ClearUserCodes();
