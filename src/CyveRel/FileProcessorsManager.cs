@@ -31,7 +31,7 @@ namespace CyveRel
                             long updateTimeLimit = getMinLastUpdatedTime(2);
                             List<FileProcessor> tempFileProcessors = new List<FileProcessor>();
                             List<FileProcessor> solrFileProcessors = ArasHelper.GetFileProcessorsFromItem(wfContext.solrHelper.GetFileProcessors());
-                            wfContext.WriteLogMsg(string.Format("Found {0} FileProcessor(s) in Solr.", solrFileProcessors.Count), AppConst.LogSeverity.INFORM, "Run");
+                            wfContext.WriteLogMsg(string.Format("Found {0} FileProcessor(s) in Solr.", solrFileProcessors.Count), AppConst.LogSeverity.INFO, "Run");
                             for (int i = 0; i < solrFileProcessors.Count; i++)
                             {
                                 int currentFPPower = wfContext.fileProcessorHelper.GetFileProcessorStatus(solrFileProcessors[i].Url);
@@ -45,16 +45,16 @@ namespace CyveRel
                                     }
                                     else
                                     {
-                                        wfContext.WriteLogMsg(string.Format("FileProcessor {0} have been updated more than 2 mins ago.", solrFileProcessors[i].Url), AppConst.LogSeverity.WARNING, "Run");
+                                        wfContext.WriteLogMsg(string.Format("FileProcessor {0} have been updated more than 2 mins ago.", solrFileProcessors[i].Url), AppConst.LogSeverity.WARN, "Run");
                                     }
                                         }
                                 else
                                 {
-                                    wfContext.WriteLogMsg(string.Format("FileProcessor {0} isn't responding.", solrFileProcessors[i].Url), AppConst.LogSeverity.WARNING, "Run");
+                                    wfContext.WriteLogMsg(string.Format("FileProcessor {0} isn't responding.", solrFileProcessors[i].Url), AppConst.LogSeverity.WARN, "Run");
                                 }
                             }
                             FileProcessorsStorage.Instance.Reload(tempFileProcessors);
-                            wfContext.WriteLogMsg(string.Format("FileProcessors list has been reloaded."), AppConst.LogSeverity.INFORM, "Run");
+                            wfContext.WriteLogMsg(string.Format("FileProcessors list has been reloaded."), AppConst.LogSeverity.INFO, "Run");
                         }
                         catch (Exception ex)
                         {
@@ -72,7 +72,7 @@ namespace CyveRel
                 }
                 else
                 {
-                    wfContext.WriteLogMsg(sTaskName + " task is inactive.", AppConst.LogSeverity.WARNING, "Run");
+                    wfContext.WriteLogMsg(sTaskName + " task is inactive.", AppConst.LogSeverity.WARN, "Run");
                     wfContext.WriteLogMsg("Depart", AppConst.LogSeverity.DEBUG, "Run");
                     return;
                 }

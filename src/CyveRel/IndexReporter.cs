@@ -20,7 +20,7 @@ namespace CyveRel
 
             if (!_bIsRunning)
             {
-                runtimeContext.WriteLogMsg(sTaskName + " task is inactive.", AppConst.LogSeverity.WARNING, "Run");
+                runtimeContext.WriteLogMsg(sTaskName + " task is inactive.", AppConst.LogSeverity.WARN, "Run");
                 runtimeContext.WriteLogMsg("Depart", AppConst.LogSeverity.DEBUG, "Run");
                 return;
             }
@@ -87,7 +87,7 @@ namespace CyveRel
                 if (!operationResult)
                 {
                     IndexLog.Instance.AddIndexedQueueRecords(queueRecords, queueRecordAction);
-                    runtimeContext.WriteLogMsg(String.Format(CultureInfo.InvariantCulture, "Returned to the storage {0} queue records as Solr delete or update was unsucessfull (operation {1}).", queueRecords.Count, queueRecordAction.ToString()), AppConst.LogSeverity.WARNING, "processIndexedQueueRecords");
+                    runtimeContext.WriteLogMsg(String.Format(CultureInfo.InvariantCulture, "Returned to the storage {0} queue records as Solr delete or update was unsucessfull (operation {1}).", queueRecords.Count, queueRecordAction.ToString()), AppConst.LogSeverity.WARN, "processIndexedQueueRecords");
                 }
             } while (operationResult && queueRecords.Count > 0);
         }

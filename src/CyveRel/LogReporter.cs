@@ -22,7 +22,7 @@ namespace CyveRel
 
             if (!_bIsRunning)
             {
-                appContext.WriteLogMsg(sTaskName + " task is inactive.", AppConst.LogSeverity.WARNING, "Run");
+                appContext.WriteLogMsg(sTaskName + " task is inactive.", AppConst.LogSeverity.WARN, "Run");
                 appContext.WriteLogMsg("Depart", AppConst.LogSeverity.DEBUG, "Run");
                 return;
             }

@@ -52,8 +52,8 @@ namespace CyveRel.Tests
             Assert.Equal(0, context.GetParameter<int>("No such task", "Period"));
 
             PushedLogs();
-            context._eLogMode = AppConst.LogSeverity.WARNING;
-            context.WriteLogMsg("below-the-mode", AppConst.LogSeverity.Information);
+            context._eLogMode = AppConst.LogSeverity.WARN;
+            context.WriteLogMsg("below-the-mode", AppConst.LogSeverity.INFO);
             context.WriteLogMsg("an-error", AppConst.LogSeverity.ERROR);
             context.WriteLogMsg("a-default-warning");
             context._eLogMode = AppConst.LogSeverity.DEPRECATED;

@@ -12,12 +12,12 @@ namespace CyveRel
 
         public override void Run()
         {
-            appContext.WriteLogMsg("Enter", AppConst.LogSeverity.Verbose, "Run", "");
+            appContext.WriteLogMsg("Enter", AppConst.LogSeverity.VERBOSE, "Run", "");
 
             if (!_bIsRunning)
             {
-                appContext.WriteLogMsg(sTaskName + " task is inactive.", AppConst.LogSeverity.Debug, "Run", "");
-                appContext.WriteLogMsg("Depart", AppConst.LogSeverity.Verbose, "Run", "");
+                appContext.WriteLogMsg(sTaskName + " task is inactive.", AppConst.LogSeverity.DEBUG, "Run", "");
+                appContext.WriteLogMsg("Depart", AppConst.LogSeverity.VERBOSE, "Run", "");
                 return;
             }
 
@@ -41,7 +41,7 @@ namespace CyveRel
                 }
             }
 
-            appContext.WriteLogMsg("Depart", AppConst.LogSeverity.Verbose, "Run", "");
+            appContext.WriteLogMsg("Depart", AppConst.LogSeverity.VERBOSE, "Run", "");
         }
     }
 }

@@ -183,7 +183,7 @@ namespace CyveRel
                         appContext.WriteLogMsg(string.Format(_sIterationStartedPattern,
                                                              scenarioElement.Id,
                                                              scenarioElement.sRuntimeName),
-                                                             AppConst.LogSeverity.Debug,
+                                                             AppConst.LogSeverity.DEBUG,
                                                              "startCrawler",
                                                              "");
                         bIsIterationFinished = workflowInterface.Run();
@@ -196,7 +196,7 @@ namespace CyveRel
                         appContext.WriteLogMsg(string.Format(_sIterationFinishedPattern,
                                                              scenarioElement.Id,
                                                              scenarioElement.sRuntimeName),
-                                                             AppConst.LogSeverity.Debug,
+                                                             AppConst.LogSeverity.DEBUG,
                                                              "startCrawler",
                                                              "");
                     }
@@ -204,7 +204,7 @@ namespace CyveRel
                 catch (Exception ex)
                 {
                     runtimeContext.crawlersStates.Set(scenarioElement.Id, "New", null);
-                    appContext.WriteLogMsg(ex.Message, AppConst.LogSeverity.Error, "startCrawler", "");
+                    appContext.WriteLogMsg(ex.Message, AppConst.LogSeverity.ERROR, "startCrawler", "");
                 }
                 finally
                 {
@@ -234,7 +234,7 @@ namespace CyveRel
 
             do
             {
-                runtimeContext.WriteLogMsg("Started getting users from Solr.", AppConst.LogSeverity.Information, "calculateUserCodes", "");
+                runtimeContext.WriteLogMsg("Started getting users from Solr.", AppConst.LogSeverity.INFO, "calculateUserCodes", "");
                 Dictionary<string, int> dictSolrUsers = ArasHelper.GetUsersFromItem(runtimeContext.solrQueueHelper.GetUsers(UsersStorage.Instance.QueueTypeFieldName,
                     UsersStorage.Instance.CodeFieldName, 2000, iUsersRetrieved), UsersStorage.Instance.CodeFieldName);
 
@@ -242,7 +242,7 @@ namespace CyveRel
                 iSolrUsersCount += iUsersCount;
 
                 runtimeContext.WriteLogMsg(string.Format("Received {0} users from Solr.",
-                    iUsersCount), AppConst.LogSeverity.Information, "calculateUserCodes", "");
+                    iUsersCount), AppConst.LogSeverity.INFO, "calculateUserCodes", "");
 
                 iUsersRetrieved += 2000;
 
@@ -258,7 +258,7 @@ namespace CyveRel
                     if (!bIsAdded)
                     {
                         runtimeContext.WriteLogMsg(string.Format("Couldn't add to the dictionary a User with id={0} and code={1}.",
-                                                                    kvpUser.Key, kvpUser.Value), AppConst.LogSeverity.Error, "calculateUserCodes", "");
+                                                                    kvpUser.Key, kvpUser.Value), AppConst.LogSeverity.ERROR, "calculateUserCodes", "");
                     }
                 }
             } while (iUsersCount > 0);
@@ -277,10 +277,10 @@ namespace CyveRel
             do
             {
                 runtimeContext.WriteLogMsg("Started getting users from Aras.",
-                    AppConst.LogSeverity.Information, "calculateUserCodes", "");
+                    AppConst.LogSeverity.INFO, "calculateUserCodes", "");
                 lstUsers.AddRange(runtimeContext.arasHelper.GetUsers(iPage, 2000));
                 iUsersCount = lstUsers.Count;
-                runtimeContext.WriteLogMsg(string.Format("Received {0} users from Aras.", iUsersCount), AppConst.LogSeverity.Information, "calculateUserCodes", "");
+                runtimeContext.WriteLogMsg(string.Format("Received {0} users from Aras.", iUsersCount), AppConst.LogSeverity.INFO, "calculateUserCodes", "");
                 iNewCodesCount = 0;
                 iPage++;
 
@@ -300,7 +300,7 @@ namespace CyveRel
                 if (iNewCodesCount > 0)
                 {
                     runtimeContext.WriteLogMsg(string.Format("Calculated codes for {0} users.", iNewCodesCount),
-                        AppConst.LogSeverity.Debug, "calculateUserCodes", "");
+                        AppConst.LogSeverity.DEBUG, "calculateUserCodes", "");
                 }
             } while (iUsersCount > 0);
         }
@@ -321,7 +321,7 @@ namespace CyveRel
                 {
 
                     runtimeContext.WriteLogMsg(string.Format("Started adding {0} users to Solr.", iUsersCount),
-                        AppConst.LogSeverity.Information, "pushUsersDocumentsToSolr", "");
+                        AppConst.LogSeverity.INFO, "pushUsersDocumentsToSolr", "");
 
                     foreach (Document doc in lstUserDocuments)
                     {
@@ -334,7 +334,7 @@ namespace CyveRel
 
                         runtimeContext
                             .WriteLogMsg(string.Format("Added {0} new users to Solr.", iUsersCount),
-                            AppConst.LogSeverity.Information, "pushUsersDocumentsToSolr", "");
+                            AppConst.LogSeverity.INFO, "pushUsersDocumentsToSolr", "");
 
                         lstUserDocuments.Clear();
                     }
@@ -342,7 +342,7 @@ namespace CyveRel
                     {
                         UsersStorage.Instance.ReturnUsersDocuments(lstUserDocuments);
                         runtimeContext.WriteLogMsg(string.Format("Returned to the storage {0} users as Solr update was unsuccessful.", iUsersCount),
-                            AppConst.LogSeverity.Warning, "pushUsersDocumentsToSolr", "");
+                            AppConst.LogSeverity.WARN, "pushUsersDocumentsToSolr", "");
                         break;
                     }
                 }
@@ -362,7 +362,7 @@ namespace CyveRel
                 if (inProgressQueueRecords.Count > 0)
                 {
                     runtimeContext.WriteLogMsg($"Found {inProgressQueueRecords.Count} queue records with InProgress state.",
-                        AppConst.LogSeverity.Information, "moveQueueItemsToNotStartedState", "");
+                        AppConst.LogSeverity.INFO, "moveQueueItemsToNotStartedState", "");
 
                     foreach (IndexedQueueRecord queueRecord in inProgressQueueRecords)
                     {
@@ -374,7 +374,7 @@ namespace CyveRel
                         runtimeContext.WriteLogMsg($"Moved {inProgressQueueRecords.Count} queue records " +
                             "from InProgress " +
                             "to NotStarted state.",
-                            AppConst.LogSeverity.Information, "moveQueueItemsToNotStartedState", "");
+                            AppConst.LogSeverity.INFO, "moveQueueItemsToNotStartedState", "");
                     }
                     else
                     {
@@ -386,12 +386,12 @@ namespace CyveRel
 
         public override void Run()
         {
-            appContext.WriteLogMsg("Enter", AppConst.LogSeverity.Verbose, "Run", "");
+            appContext.WriteLogMsg("Enter", AppConst.LogSeverity.VERBOSE, "Run", "");
 
             if (!_bIsRunning)
             {
-                appContext.WriteLogMsg($"{sTaskName} task is inactive.", AppConst.LogSeverity.Debug, "Run", "");
-                appContext.WriteLogMsg("Depart", AppConst.LogSeverity.Verbose, "Run", "");
+                appContext.WriteLogMsg($"{sTaskName} task is inactive.", AppConst.LogSeverity.DEBUG, "Run", "");
+                appContext.WriteLogMsg("Depart", AppConst.LogSeverity.VERBOSE, "Run", "");
                 return;
             }
 
@@ -401,7 +401,7 @@ namespace CyveRel
 
             if (!runtimeContext.solrQueueHelper.bIsReady)
             {
-                appContext.WriteLogMsg("Couldn't connect to the Solr Cluster Service.", AppConst.LogSeverity.Error, "Run", "");
+                appContext.WriteLogMsg("Couldn't connect to the Solr Cluster Service.", AppConst.LogSeverity.ERROR, "Run", "");
             }
 
             calculateUserCodes();
@@ -435,14 +435,14 @@ namespace CyveRel
                 }
                 else
                 {
-                    appContext.WriteLogMsg(_sEmptyScenarioMessage, AppConst.LogSeverity.Warning, "Run", "");
+                    appContext.WriteLogMsg(_sEmptyScenarioMessage, AppConst.LogSeverity.WARN, "Run", "");
                 }
 
                 AppSleep.ForSeconds(WorkflowManagerPeriod);
             }
 
             runtimeContext.Finit();
-            appContext.WriteLogMsg("Depart", AppConst.LogSeverity.Verbose, "Run", "");
+            appContext.WriteLogMsg("Depart", AppConst.LogSeverity.VERBOSE, "Run", "");
         }
 
         public override void ShutdownSubProcesses()
