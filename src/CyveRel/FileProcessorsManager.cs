@@ -54,7 +54,7 @@ namespace CyveRel
                                 }
                             }
                             FileProcessorsStorage.Instance.Reload(tempFileProcessors);
-                            wfContext.WriteLogMsg(string.Format("FileProcessors list has been reloaded."), AppConst.LogSeverity.INFO, "Run");
+                            wfContext.WriteLogMsg("FileProcessors list has been reloaded.", AppConst.LogSeverity.INFO, "Run");
                         }
                         catch (Exception ex)
                         {
@@ -89,11 +89,7 @@ namespace CyveRel
 
         private static long getMinLastUpdatedTime(int minutes)
         {
-            var utcTime = DateTime.UtcNow;
-            utcTime = utcTime.AddMinutes(-minutes);
-            var minTime = DateTime.MinValue;
-
-            return Convert.ToInt64(utcTime.Subtract(minTime.AddYears(1969)).TotalMilliseconds);
+            return Convert.ToInt64(DateTime.UtcNow.AddMinutes(-minutes).Subtract(DateTime.UnixEpoch).TotalMilliseconds);
         }
     }
 }

@@ -58,7 +58,7 @@ namespace CyveRel
                 return;
             }
 
-            List<IndexedQueueRecord> queueRecords = new List<IndexedQueueRecord>();
+            List<IndexedQueueRecord> queueRecords;
             bool operationResult = false;
 
             do
@@ -87,7 +87,7 @@ namespace CyveRel
                 if (!operationResult)
                 {
                     IndexLog.Instance.AddIndexedQueueRecords(queueRecords, queueRecordAction);
-                    runtimeContext.WriteLogMsg(String.Format(CultureInfo.InvariantCulture, "Returned to the storage {0} queue records as Solr delete or update was unsucessfull (operation {1}).", queueRecords.Count, queueRecordAction.ToString()), AppConst.LogSeverity.WARN, "processIndexedQueueRecords");
+                    runtimeContext.WriteLogMsg(String.Format(CultureInfo.InvariantCulture, "Returned to the storage {0} queue records as Solr delete or update was unsucessfull (operation {1}).", queueRecords.Count, queueRecordAction), AppConst.LogSeverity.WARN, "processIndexedQueueRecords");
                 }
             } while (operationResult && queueRecords.Count > 0);
         }

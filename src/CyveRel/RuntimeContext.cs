@@ -86,7 +86,7 @@ namespace CyveRel
 
         public RuntimeContext()
         {
-            this._sConfigFilePath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "service.config");
+            this._sConfigFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "service.config");
             this._runtimeMode = RUNTIME_MODE_ASYNC;
             this._runtimeList = new List<Dictionary<string, object>>();
         }
